@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Media;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -130,5 +133,117 @@ namespace NekoBreak
         public static readonly string[] Eye = { "20秒、6メートルくらい遠くを見よう", "窓の外の遠くを、ぼんやり20秒", "目を閉じて、ゆっくり5回まばたき", "遠くの一点を見て、目の力を抜こう" };
         public static readonly string[] Long = { "立ち上がって、背伸びを3回", "肩をゆっくり後ろに5回まわそう", "水を一杯飲みに行こう", "首を左右にゆっくり倒して、10秒ずつ", "手首と指をほぐそう（グーパー10回）", "少し歩いて、遠くを見よう" };
         public static string Pick(string[] list, int seed) { return list[((seed % list.Length) + list.Length) % list.Length]; }
+    }
+
+    public static class Program
+    {
+        [STAThread]
+        static void Main() { Application.Run(new Tray()); }
+    }
+
+    /// <summary>通知領域のアイコン。毎秒 Clock を進め、休憩の窓を出す。</summary>
+    public class Tray : ApplicationContext
+    {
+        Settings s = Settings.Load(Settings.Path);
+        Clock clock = new Clock();
+        NotifyIcon icon = new NotifyIcon { Icon = SystemIcons.Information, ContextMenuStrip = new ContextMenuStrip(), Visible = true };
+        Stopwatch watch = Stopwatch.StartNew();
+        DateTime written = File.GetLastWriteTime(Settings.Path);
+        double last;
+        bool open;
+
+        public Tray()
+        {
+            ToolStripItemCollection menu = icon.ContextMenuStrip.Items;
+            menu.Add("1時間止める", null, (o, e) => clock.PausedUntil = watch.Elapsed.TotalSeconds + 3600);
+            menu.Add("再開するまで止める", null, (o, e) => clock.PausedUntil = -1);
+            menu.Add("再開", null, (o, e) => clock.PausedUntil = 0);
+            menu.Add("設定", null, (o, e) =>
+            {
+                s.Save(Settings.Path);
+                if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + Settings.Path + "\""); // Mono は関連付けで開けない
+                else Process.Start(Settings.Path);
+            });
+            menu.Add("終了", null, (o, e) => { icon.Visible = false; ExitThread(); });
+            new Timer { Interval = 1000, Enabled = true }.Tick += Step;
+        }
+
+        void Step(object sender, EventArgs e)
+        {
+            double now = watch.Elapsed.TotalSeconds, dt = now - last;
+            last = now;
+            DateTime t = File.GetLastWriteTime(Settings.Path);
+            if (t != written) { written = t; s = Settings.Load(Settings.Path); }
+            Kind k = open ? Kind.None : clock.Tick(s, now, dt, Desk.Idle(), Desk.Busy(s));
+            if (k != Kind.None)
+            {
+                open = true; // 窓の間は時計を止める
+                DialogResult r;
+                using (Break b = new Break(s, k)) r = b.ShowDialog();
+                if (r == DialogResult.OK) clock.Done(k);
+                else if (r == DialogResult.Retry) clock.Snooze(watch.Elapsed.TotalSeconds, 5);
+                else clock.Skip(k);
+                open = false;
+            }
+            int m = clock.NextMinutes(s, now);
+            icon.Text = (m < 0 ? "一時停止中" : "次の休憩まで" + m + "分") + " 今日 休憩" + clock.TakenToday + " スキップ" + clock.SkippedToday;
+        }
+    }
+
+    /// <summary>休憩の窓。秒読みを終えれば OK、5分後は Retry、ほかはスキップ。</summary>
+    public class Break : Form
+    {
+        public Break(Settings s, Kind k)
+        {
+            int left = k == Kind.Eye ? s.EyeSeconds : s.LongBreakMinutes * 60;
+            string tip = Tips.Pick(k == Kind.Eye ? Tips.Eye : Tips.Long, Environment.TickCount);
+            Text = k == Kind.Eye ? "目の休憩" : "長い休憩";
+            TopMost = true; StartPosition = FormStartPosition.CenterScreen; ClientSize = new Size(420, 180);
+            Label label = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
+            Controls.Add(label);
+            Controls.Add(new Button { Text = "5分後", DialogResult = DialogResult.Retry, Dock = DockStyle.Bottom });
+            Controls.Add(new Button { Text = "スキップ", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom });
+            Timer timer = new Timer { Interval = 1000, Enabled = true };
+            EventHandler count = (o, e) =>
+            {
+                label.Text = tip + "\n\nあと " + left-- + " 秒";
+                if (left >= 0) return;
+                timer.Stop();
+                if (s.Sound) SystemSounds.Asterisk.Play();
+                DialogResult = DialogResult.OK;
+            };
+            count(null, null);
+            timer.Tick += count;
+            FormClosed += (o, e) => timer.Dispose();
+            if (s.Sound) SystemSounds.Asterisk.Play();
+        }
+    }
+
+    /// <summary>user32 で無操作の秒数と、前面の窓が全画面か会議アプリかを調べる。</summary>
+    public static class Desk
+    {
+        struct LastInput { public uint cbSize, dwTime; }
+        struct Rect { public int Left, Top, Right, Bottom; }
+        [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LastInput li);
+        [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
+        [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr h, out Rect r);
+        [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
+
+        public static double Idle()
+        {
+            LastInput li = new LastInput { cbSize = 8 };
+            GetLastInputInfo(ref li);
+            return ((uint)Environment.TickCount - li.dwTime) / 1000;
+        }
+        public static bool Busy(Settings s)
+        {
+            IntPtr h = GetForegroundWindow();
+            if (h == IntPtr.Zero) return false;
+            Rect r; uint pid;
+            GetWindowRect(h, out r);
+            GetWindowThreadProcessId(h, out pid);
+            return Screen.FromHandle(h).Bounds == Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom)
+                || Clock.IsQuietApp(s, Process.GetProcessById((int)pid).ProcessName);
+        }
     }
 }
