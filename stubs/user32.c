@@ -1,5 +1,6 @@
-/* user32.dll の代役（Linux の Mono 用）。GetLastInputInfo は X サーバーの無操作時間を
-   Environment.TickCount と同じ CLOCK_MONOTONIC で返し、GetForegroundWindow は常に窓なし。 */
+/* user32.dll の代役（Linux の Mono 用）。GetLastInputInfo は X サーバーの無操作時間を、
+   Mono の Environment.TickCount より先に進まない CLOCK_MONOTONIC_COARSE で返す。
+   GetForegroundWindow は常に窓なし。 */
 #include <time.h>
 #include <X11/Xlib.h>
 #include <X11/extensions/scrnsaver.h>
@@ -13,7 +14,7 @@ int GetLastInputInfo(LastInput *li)
     struct timespec ts;
     if (!d && !(d = XOpenDisplay(NULL))) return 0;
     if (!XScreenSaverQueryInfo(d, DefaultRootWindow(d), &info)) return 0;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &ts);
     li->dwTime = (unsigned int)(ts.tv_sec * 1000 + ts.tv_nsec / 1000000 - info.idle);
     return 1;
 }

@@ -177,13 +177,14 @@ namespace NekoBreak
             Kind k = open ? Kind.None : clock.Tick(s, now, dt, Desk.Idle(), Desk.Busy(s));
             if (k != Kind.None)
             {
-                open = true; // 窓の間は時計を止める
+                open = true;
                 DialogResult r;
                 using (Break b = new Break(s, k)) r = b.ShowDialog();
-                if (r == DialogResult.OK) clock.Done(k);
-                else if (r == DialogResult.Retry) clock.Snooze(watch.Elapsed.TotalSeconds, 5);
-                else clock.Skip(k);
                 open = false;
+                last = watch.Elapsed.TotalSeconds; // 休憩の間は働いた時間に入れない
+                if (r == DialogResult.OK) clock.Done(k);
+                else if (r == DialogResult.Retry) clock.Snooze(last, 5);
+                else clock.Skip(k);
             }
             int m = clock.NextMinutes(s, now);
             icon.Text = (m < 0 ? "一時停止中" : "次の休憩まで" + m + "分") + " 今日 休憩" + clock.TakenToday + " スキップ" + clock.SkippedToday;
@@ -198,7 +199,7 @@ namespace NekoBreak
             int left = k == Kind.Eye ? s.EyeSeconds : s.LongBreakMinutes * 60;
             string tip = Tips.Pick(k == Kind.Eye ? Tips.Eye : Tips.Long, Environment.TickCount);
             Text = k == Kind.Eye ? "目の休憩" : "長い休憩";
-            TopMost = true; StartPosition = FormStartPosition.CenterScreen; ClientSize = new Size(420, 180);
+            TopMost = true; StartPosition = FormStartPosition.CenterScreen;
             Label label = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
             Controls.Add(label);
             Controls.Add(new Button { Text = "5分後", DialogResult = DialogResult.Retry, Dock = DockStyle.Bottom });

@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static NekoBreak.Kind;
 
 namespace NekoBreak.Tests
 {
@@ -25,11 +26,11 @@ namespace NekoBreak.Tests
         {
             Settings s = new Settings { EyeMinutes = 1, LongMinutes = 2 };
             Clock c = new Clock();
-            Assert.Equal(Kind.None, Tick(c, s, 0, 59));
-            Assert.Equal(Kind.Eye, Tick(c, s, 1, 1));
-            Assert.Equal(Kind.Eye, Tick(c, s, 2, 30, 60));
-            Assert.Equal(Kind.Long, Tick(c, s, 3, 60));
-            Assert.Equal(Kind.None, Tick(c, s, 4, 1, 300));
+            Assert.Equal(None, Tick(c, s, 0, 59));
+            Assert.Equal(Eye, Tick(c, s, 1, 1));
+            Assert.Equal(Eye, Tick(c, s, 2, 30, 60));
+            Assert.Equal(Long, Tick(c, s, 3, 60));
+            Assert.Equal(None, Tick(c, s, 4, 1, 300));
             Assert.Equal(new double[] { 0, 0, 1 }, new double[] { c.EyeWork, c.LongWork, c.TakenToday });
             Tick(c, s, 5, 30);
             Tick(c, s, 6, 1, 300);
@@ -42,32 +43,32 @@ namespace NekoBreak.Tests
             Settings s = new Settings { EyeMinutes = 1 };
             Clock c = new Clock { EyeWork = 60 };
             c.Snooze(0, 5);
-            Assert.Equal(Kind.None, Tick(c, s, 299));
-            Assert.Equal(Kind.None, Tick(c, s, 300, busy: true));
+            Assert.Equal(None, Tick(c, s, 299));
+            Assert.Equal(None, Tick(c, s, 300, busy: true));
             s.SkipFullscreen = false;
-            Assert.Equal(Kind.Eye, Tick(c, s, 300, busy: true));
+            Assert.Equal(Eye, Tick(c, s, 300, busy: true));
             c.PausedUntil = 400;
-            Assert.Equal(Kind.None, Tick(c, s, 399));
+            Assert.Equal(None, Tick(c, s, 399));
             c.PausedUntil = -1;
-            Assert.Equal(Kind.None, Tick(c, s, 9999));
+            Assert.Equal(None, Tick(c, s, 9999));
             c.PausedUntil = 0; s.FromHour = 9; s.ToHour = 17;
-            Assert.Equal(Kind.None, Tick(c, s, 500, hour: 17));
+            Assert.Equal(None, Tick(c, s, 500, hour: 17));
             s.FromHour = 22; s.ToHour = 6;
-            Assert.Equal(Kind.None, Tick(c, s, 500, hour: 12));
-            Assert.Equal(Kind.Eye, Tick(c, s, 500, hour: 3));
+            Assert.Equal(None, Tick(c, s, 500, hour: 12));
+            Assert.Equal(Eye, Tick(c, s, 500, hour: 3));
             c.LongWork = 9999; s.LongOn = false;
-            Assert.Equal(Kind.Eye, Tick(c, s, 500, hour: 23));
+            Assert.Equal(Eye, Tick(c, s, 500, hour: 23));
             s.EyeOn = false;
-            Assert.Equal(Kind.None, Tick(c, s, 500, hour: 23));
+            Assert.Equal(None, Tick(c, s, 500, hour: 23));
         }
 
         [Fact]
         public void DoneAndSkipCountAndReset()
         {
             Clock c = new Clock { EyeWork = 100, LongWork = 100 };
-            c.Done(Kind.Eye);
+            c.Done(Eye);
             Assert.Equal(new double[] { 0, 100 }, new[] { c.EyeWork, c.LongWork });
-            c.Skip(Kind.Long);
+            c.Skip(Long);
             Assert.Equal(new double[] { 0, 0, 1, 1 }, new double[] { c.EyeWork, c.LongWork, c.TakenToday, c.SkippedToday });
         }
 
