@@ -64,7 +64,7 @@ namespace NekoBreak
                 if (fi.IsStatic) continue;
                 lines.Add(fi.Name + "=" + Convert.ToString(fi.GetValue(this), System.Globalization.CultureInfo.InvariantCulture));
             }
-            File.WriteAllLines(path, lines.ToArray());
+            File.WriteAllLines(path, lines);
         }
     }
 
